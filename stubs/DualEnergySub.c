@@ -21,10 +21,12 @@ static void Scale(const double *v, int n, unsigned short *out, int *win)
         out[i] = hi > lo ? (unsigned short)((v[i] - lo) * 4095.0 / (hi - lo) + 0.5) : 0;
         sum += out[i];
     }
+    double mean = sum / n;
     for (i = 0; i < n; i++)
-        dev += (out[i] - sum / n) * (out[i] - sum / n);
-    win[0] = 4 * sqrt(dev / n) < 1 ? 1 : (int)(4 * sqrt(dev / n));
-    win[1] = (int)(sum / n);
+        dev += (out[i] - mean) * (out[i] - mean);
+    dev = 4 * sqrt(dev / n);
+    win[0] = dev < 1 ? 1 : (int)dev;
+    win[1] = (int)mean;
 }
 
 /* pIn: 0/2 ten ints of the high/low image (2 width, 3 height, 4 bits), 1/3 their 16-bit pixels.

@@ -58,6 +58,9 @@ namespace XRViewer_DualEnergyManager
             {
                 // The two source images are opened first, so they take panes 0 and 1 of the 2x2
                 // layout. The results opened later take panes 2 and 3.
+                // As in CloseCurrentProcess, the flag is cleared with the screen, so a run that fails
+                // from here on leaves no earlier result for the getter and the tools.
+                bProcessFinished = false;
                 XRV_DualEnergy.ClearScreen();
                 XRV_DualEnergy.OpenDicomFile(strHighEnergy);
                 XRV_DualEnergy.OpenDicomFile(strLowEnergy);
@@ -160,112 +163,123 @@ namespace XRViewer_DualEnergyManager
             else
                 ret = DualEnergyAlgotithmX64.DualEnergySubProcess(pInArray, fMicroParm, 2, pOutArray, 2);
 
-            if (ret != 0)
+            // The finally below releases the native output and frees the input buffers, whatever the
+            // subtraction returns and whether or not a save or move throws.
+            try
             {
-                return ret;
+                if (ret != 0)
+                {
+                    return ret;
+                }
+
+                // The image infos now point into native output memory. Bone is saved with the high
+                // image's metadata and soft with the low image's.
+                pHighData.pwData = pOutArray[1];
+                pLowData.pwData = pOutArray[3];
+                int[] nWindowLevel = new int[4];
+                // Output slot 5 holds four ints: bone width, bone level, soft width, soft level.
+                Marshal.Copy(pOutArray[5], nWindowLevel, 0, 4);
+                nBWW = nWindowLevel[0];
+                nBWL = nWindowLevel[1];
+                nSWW = nWindowLevel[2];
+                nSWL = nWindowLevel[3];
+
+                string strDateTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+                string strUID = pSeries.strPrimarySopUID;
+                int nPointCount = 0;
+                // This finds the sixth '.' of the primary UID. For "1.2.3.4.5.6.7.8" the prefix kept
+                // is "1.2.3.4.5.6.". The UID needs at least six dots for this prefix to hold.
+                for (int i = 0; i < 6; i++)
+                {
+                    nPointCount = strUID.IndexOf('.', nPointCount + 1);
+                }
+                string strPre = strUID.Remove(nPointCount + 1, strUID.Length - nPointCount - 1);
+
+                // Both result images are written as 12-bit unsigned data.
+                pHighData.nBits = 12; //unsigned
+                DicomFile.SetLutType(0);
+                // The new UID is the prefix plus a timestamp. The suffixes ".88" and ".55" keep bone
+                // and soft distinct even when both are saved in the same second.
+                pSeries.strPrimarySopUID = strPre + strDateTime + ".88";
+                pProcedureView.strViewPosition = "Chest DE Bone";
+                pProcessParam.Esa.nWinWidth = nBWW;
+                pProcessParam.Esa.nWinCenter = nBWL;
+                pCurrentTechnical.nKVP = -1001;
+                pCurrentTechnical.fmS = -1001;
+                pCurrentTechnical.fmA = -1001;
+                pCurrentTechnical.fFMA = -1001;
+                pSeries.strSecondarySopUID = "";
+                pProcedureView.strBodyPartExamined = "HIGH CHEST";
+                pSeries.strReserve2 = "3";
+
+                strBoneFile = DicomFile.SaveDCMFile(strFilePath, pWork, pWorkRef, pSeries, pCurrentTechnical, pProcedureView,
+                                    pPanelInfo, pHighData, pSoftInfo, (ECOM_ICON_INFO)null, pProcessParam, ".dcm", pExiParam);
+                // "B" goes in before the last four characters. "chest.dcm" becomes "chestB.dcm", which
+                // assumes a four-character extension.
+                string strBoneFile2 = strHighEnergy.Insert(strHighEnergy.Length - 4, "B");
+                // File.Move throws if the target exists, so an older result is removed first.
+                if (File.Exists(strBoneFile2))
+                {
+                    File.Delete(strBoneFile2);
+                }
+                File.Move(strBoneFile, strBoneFile2);
+                strBoneFile = strBoneFile2;
+
+                pLowData.nBits = 12; //unsigned
+                DicomFile.SetLutType(0);
+                pSeriesL.strPrimarySopUID = strPre + strDateTime + ".55";
+                pProcedureViewL.strViewPosition = "Chest DE Soft";
+                pProcessParamL.Esa.nWinWidth = nSWW; // sw width
+                pProcessParamL.Esa.nWinCenter = nSWL; // sw center
+                pCurrentTechnicalL.nKVP = -1001;
+                pCurrentTechnicalL.fmS = -1001;
+                pCurrentTechnicalL.fmA = -1001;
+                pCurrentTechnicalL.fFMA = -1001;
+                pSeriesL.strSecondarySopUID = "";
+                pProcedureViewL.strBodyPartExamined = "LOW CHEST";
+                pSeriesL.strReserve2 = "4";
+
+                strSoftFile = DicomFile.SaveDCMFile(strFilePathL, pWorkL, pWorkRefL, pSeriesL, pCurrentTechnicalL, pProcedureViewL,
+                            pPanelInfoL, pLowData, pSoftInfoL, (ECOM_ICON_INFO)null, pProcessParamL, ".dcm", pExiParamL);
+                // The soft file follows the same rule with "S": "chest.dcm" becomes "chestS.dcm".
+                string strSoftFile2 = strLowEnergy.Insert(strLowEnergy.Length - 4, "S");
+                if (File.Exists(strSoftFile2))
+                {
+                    File.Delete(strSoftFile2);
+                }
+                File.Move(strSoftFile, strSoftFile2);
+                strSoftFile = strSoftFile2;
+
+                // These land in panes 2 and 3. SaveHotImageChange and the bone/soft checks depend on
+                // this order.
+                XRV_DualEnergy.OpenDicomFile(strBoneFile2);
+                XRV_DualEnergy.OpenDicomFile(strSoftFile2);
+                XRV_DualEnergy.SetLayout(2, 2);
             }
-
-            // The image infos now point into native output memory. Bone is saved with the high
-            // image's metadata and soft with the low image's.
-            pHighData.pwData = pOutArray[1];
-            pLowData.pwData = pOutArray[3];
-            int[] nWindowLevel = new int[4];
-            // Output slot 5 holds four ints: bone width, bone level, soft width, soft level.
-            Marshal.Copy(pOutArray[5], nWindowLevel, 0, 4);
-            nBWW = nWindowLevel[0];
-            nBWL = nWindowLevel[1];
-            nSWW = nWindowLevel[2];
-            nSWL = nWindowLevel[3];
-
-            string strDateTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
-            string strUID = pSeries.strPrimarySopUID;
-            int nPointCount = 0;
-            // This finds the sixth '.' of the primary UID. For "1.2.3.4.5.6.7.8" the prefix kept
-            // is "1.2.3.4.5.6.". The UID needs at least six dots for this prefix to hold.
-            for (int i = 0; i < 6; i++)
+            finally
             {
-                nPointCount = strUID.IndexOf('.', nPointCount + 1);
+                // Native output is released only after both files are saved, because SaveDCMFile reads
+                // the pixels through the pwData pointers, or once the run has failed. Flag 0 releases
+                // bone and flag 1 releases soft.
+                if (PM == ProcessMode.X32)
+                {
+                    DualEnergyAlgotithmX32.DualEnergySubReleaseALLMem(pInArray, pOutArray, 0); //bone
+                    DualEnergyAlgotithmX32.DualEnergySubReleaseALLMem(pInArray, pOutArray, 1); //soft
+                }
+                else
+                {
+                    DualEnergyAlgotithmX64.DualEnergySubReleaseALLMem(pInArray, pOutArray, 0); //bone
+                    DualEnergyAlgotithmX64.DualEnergySubReleaseALLMem(pInArray, pOutArray, 1); //soft
+                }
+                // The input buffers were allocated here, so they are freed here as well.
+                for (int i = 0; i < 4; i++)
+                {
+                    Marshal.FreeHGlobal(pInArray[i]);
+                }
+                // Clearing the slots stops later code from reusing pointers that were just released.
+                Array.Clear(pInArray, 0, 100);
+                Array.Clear(pOutArray, 0, 100);
             }
-            string strPre = strUID.Remove(nPointCount + 1, strUID.Length - nPointCount - 1);
-
-            // Both result images are written as 12-bit unsigned data.
-            pHighData.nBits = 12; //unsigned
-            DicomFile.SetLutType(0);
-            // The new UID is the prefix plus a timestamp. The suffixes ".88" and ".55" keep bone
-            // and soft distinct even when both are saved in the same second.
-            pSeries.strPrimarySopUID = strPre + strDateTime + ".88";
-            pProcedureView.strViewPosition = "Chest DE Bone";
-            pProcessParam.Esa.nWinWidth = nBWW;
-            pProcessParam.Esa.nWinCenter = nBWL;
-            pCurrentTechnical.nKVP = -1001;
-            pCurrentTechnical.fmS = -1001;
-            pCurrentTechnical.fmA = -1001;
-            pCurrentTechnical.fFMA = -1001;
-            pSeries.strSecondarySopUID = "";
-            pProcedureView.strBodyPartExamined = "HIGH CHEST";
-            pSeries.strReserve2 = "3";
-
-            strBoneFile = DicomFile.SaveDCMFile(strFilePath, pWork, pWorkRef, pSeries, pCurrentTechnical, pProcedureView,
-                                pPanelInfo, pHighData, pSoftInfo, (ECOM_ICON_INFO)null, pProcessParam, ".dcm", pExiParam);
-            // "B" goes in before the last four characters. "chest.dcm" becomes "chestB.dcm", which
-            // assumes a four-character extension.
-            string strBoneFile2 = strHighEnergy.Insert(strHighEnergy.Length - 4, "B");
-            // File.Move throws if the target exists, so an older result is removed first.
-            if (File.Exists(strBoneFile2))
-            {
-                File.Delete(strBoneFile2);
-            }
-            File.Move(strBoneFile, strBoneFile2);
-            strBoneFile = strBoneFile2;
-
-            pLowData.nBits = 12; //unsigned
-            DicomFile.SetLutType(0);
-            pSeriesL.strPrimarySopUID = strPre + strDateTime + ".55";
-            pProcedureViewL.strViewPosition = "Chest DE Soft";
-            pProcessParamL.Esa.nWinWidth = nSWW; // sw width
-            pProcessParamL.Esa.nWinCenter = nSWL; // sw center
-            pCurrentTechnicalL.nKVP = -1001;
-            pCurrentTechnicalL.fmS = -1001;
-            pCurrentTechnicalL.fmA = -1001;
-            pCurrentTechnicalL.fFMA = -1001;
-            pSeriesL.strSecondarySopUID = "";
-            pProcedureViewL.strBodyPartExamined = "LOW CHEST";
-            pSeriesL.strReserve2 = "4";
-
-            strSoftFile = DicomFile.SaveDCMFile(strFilePathL, pWorkL, pWorkRefL, pSeriesL, pCurrentTechnicalL, pProcedureViewL,
-                        pPanelInfoL, pLowData, pSoftInfoL, (ECOM_ICON_INFO)null, pProcessParamL, ".dcm", pExiParamL);
-            // The soft file follows the same rule with "S": "chest.dcm" becomes "chestS.dcm".
-            string strSoftFile2 = strLowEnergy.Insert(strLowEnergy.Length - 4, "S");
-            if (File.Exists(strSoftFile2))
-            {
-                File.Delete(strSoftFile2);
-            }
-            File.Move(strSoftFile, strSoftFile2);
-            strSoftFile = strSoftFile2;
-
-            // These land in panes 2 and 3. SaveHotImageChange and the bone/soft checks depend on
-            // this order.
-            XRV_DualEnergy.OpenDicomFile(strBoneFile2);
-            XRV_DualEnergy.OpenDicomFile(strSoftFile2);
-            XRV_DualEnergy.SetLayout(2, 2);
-
-            // Native output is released only after both files are saved, because SaveDCMFile reads
-            // the pixels through the pwData pointers. Flag 0 releases bone and flag 1 releases
-            // soft.
-            if (PM == ProcessMode.X32)
-            {
-                DualEnergyAlgotithmX32.DualEnergySubReleaseALLMem(pInArray, pOutArray, 0); //bone
-                DualEnergyAlgotithmX32.DualEnergySubReleaseALLMem(pInArray, pOutArray, 1); //soft
-            }
-            else
-            {
-                DualEnergyAlgotithmX64.DualEnergySubReleaseALLMem(pInArray, pOutArray, 0); //bone
-                DualEnergyAlgotithmX64.DualEnergySubReleaseALLMem(pInArray, pOutArray, 1); //soft
-            }
-
-            // Clearing the slots stops later code from reusing pointers that were just released.
-            Array.Clear(pInArray, 0, 100);
-            Array.Clear(pOutArray, 0, 100);
 
             // The view tools and result getters only act once this flag is set.
             bProcessFinished = true;

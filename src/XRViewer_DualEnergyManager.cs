@@ -213,7 +213,7 @@ namespace XRViewer_DualEnergyManager
                 pSeries.strReserve2 = "3";
 
                 strBoneFile = DicomFile.SaveDCMFile(strFilePath, pWork, pWorkRef, pSeries, pCurrentTechnical, pProcedureView,
-                                    pPanelInfo, pHighData, pSoftInfo, (ECOM_ICON_INFO)null, pProcessParam, ".dcm", pExiParam);
+                                    pPanelInfo, pHighData, pSoftInfo, null, pProcessParam, ".dcm", pExiParam);
                 // "B" goes in before the last four characters. "chest.dcm" becomes "chestB.dcm", which
                 // assumes a four-character extension.
                 string strBoneFile2 = strHighEnergy.Insert(strHighEnergy.Length - 4, "B");
@@ -240,7 +240,7 @@ namespace XRViewer_DualEnergyManager
                 pSeriesL.strReserve2 = "4";
 
                 strSoftFile = DicomFile.SaveDCMFile(strFilePathL, pWorkL, pWorkRefL, pSeriesL, pCurrentTechnicalL, pProcedureViewL,
-                            pPanelInfoL, pLowData, pSoftInfoL, (ECOM_ICON_INFO)null, pProcessParamL, ".dcm", pExiParamL);
+                            pPanelInfoL, pLowData, pSoftInfoL, null, pProcessParamL, ".dcm", pExiParamL);
                 // The soft file follows the same rule with "S": "chest.dcm" becomes "chestS.dcm".
                 string strSoftFile2 = strLowEnergy.Insert(strLowEnergy.Length - 4, "S");
                 if (File.Exists(strSoftFile2))
